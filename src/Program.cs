@@ -19,7 +19,7 @@ namespace LoginAlertX
     internal static class Program
     {
         public const string VersionString = "1.0.5.0";
-        const string Api = "https://braberix.example/cgi-bin/";
+        static readonly string Api = Environment.GetEnvironmentVariable("LOGINALERTX_API") ?? "https://braberix.example/cgi-bin/";
         const string UserAgent = "LoginAlertX/1.0";
         const string AppName = "pclogin";
         const string TaskCheck = "LoginAlertX sign-in check";
@@ -605,7 +605,7 @@ namespace LoginAlertX
             foreach (string k in new[] { "approve", "minutes", "failclosed", "trusted" }) sb.Append(k + "=" + cfg[k] + "\r\n");
             File.WriteAllText(ConfigFile, sb.ToString());
 
-            string exe = Process.GetCurrentProcess().MainModule.FileName;
+            string exe = Application.ExecutablePath;
             int minutes;
             if (!int.TryParse(cfg["minutes"], out minutes) || minutes < 1 || minutes > 30) minutes = 5;
             // The same logon types as TypeNames. The filter is XML-escaped because it sits inside

@@ -446,7 +446,7 @@ namespace LoginAlertX
         // PC is unlocked (session event, login, or the task's own start).
         static void BeginEpisode()
         {
-            episode = true; seen = false; episodeStart = DateTime.Now;
+            episode = true; seen = false; checkGone = 0; episodeStart = DateTime.Now;
             // A placeholder countdown until Tick reads the real deadline from the waiting file.
             deadline = DateTime.UtcNow.AddMinutes(5); // until the real deadline arrives
             waitLabel.Text = "Checking this sign-in...\n\nBrabeRix is about to text your phone.\nReply  Y  to keep using this PC.";
@@ -465,7 +465,8 @@ namespace LoginAlertX
 
         /// <summary>
         /// The waiting screen runs in the user's session and looks for the check process in session
-        /// 0. After 10 ticks (about 4 s) with none, a leftover waiting file is ignored.
+        /// 0. After 10 ticks (about 4 s) with none, there is nothing to wait for: a leftover waiting
+        /// file is ignored, and an episode with no waiting file ends.
         /// </summary>
         static bool CheckAlive()
         {
@@ -473,7 +474,7 @@ namespace LoginAlertX
             foreach (Process p in Process.GetProcessesByName("LoginAlertX"))
                 using (p) { if (p.SessionId == 0) shown = true; }
             checkGone = shown ? 0 : checkGone + 1;
-            if (checkGone == 10) WaitLog("waiting file left by a check that is gone - ignoring it");
+            if (checkGone == 10) WaitLog("no check is running - nothing to wait for");
             return checkGone < 10;
         }
 
@@ -534,8 +535,9 @@ namespace LoginAlertX
                 return;
             }
 
-            // The file is gone: the answer is in - or nobody was ever asked.
-            if (seen || (DateTime.Now - episodeStart).TotalSeconds > 90) EndEpisode();
+            // The file is gone: the answer is in - or nobody was ever asked, which shows when no
+            // check is running (approvals off, trusted, repeat, no key) or after 90 s.
+            if (seen || !CheckAlive() || (DateTime.Now - episodeStart).TotalSeconds > 90) EndEpisode();
         }
 
         // ---------- pairing ----------------------------------------------

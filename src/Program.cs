@@ -150,7 +150,7 @@ namespace LoginAlertX
             }
         }
 
-        static string J(string json, string name)
+        static string JsonField(string json, string name)
         {
             // Reads one JSON field by name, returning a string (unescaped), true, false or an
             // integer, or "" when the field is absent. Nested objects are not parsed.
@@ -161,7 +161,7 @@ namespace LoginAlertX
             return Regex.Unescape(m.Groups[2].Value);
         }
 
-        static Dictionary<string, string> F(params string[] kv)
+        static Dictionary<string, string> Fields(params string[] kv)
         {
             var d = new Dictionary<string, string>();
             // Takes name/value pairs in order. An odd last item is dropped.
@@ -238,7 +238,7 @@ namespace LoginAlertX
 
             if (!approve)
             {
-                int rc = Post("itmessages.cgi", F("body", msg), key, out _);
+                int rc = Post("itmessages.cgi", Fields("body", msg), key, out _);
                 Log("alert sent: " + rc);
                 return 0;
             }
@@ -258,7 +258,7 @@ namespace LoginAlertX
             if (outcome == 4)
             {
                 string ignore;
-                Post("itmessages.cgi", F("body", msg + " - approval could not be asked, PC " + (shouldLock ? "locked" : "left open")), key, out ignore);
+                Post("itmessages.cgi", Fields("body", msg + " - approval could not be asked, PC " + (shouldLock ? "locked" : "left open")), key, out ignore);
             }
             return 0;
         }
@@ -278,19 +278,19 @@ namespace LoginAlertX
                 StartWatchdog();
 
                 string body;
-                int rc = Post("itapproval.cgi", F("action", "request", "mode", "reply", "app", AppName,
+                int rc = Post("itapproval.cgi", Fields("action", "request", "mode", "reply", "app", AppName,
                     "expires_minutes", minutes.ToString(), "description", msg), key, out body);
                 // A 423 reply means the app is locked. A held approval id is waited on; with no
                 // held id, 2 locks at once.
                 if (rc == 423)
                 {
-                    string held = J(body, "held_approval_id");
+                    string held = JsonField(body, "held_approval_id");
                     Log("pclogin is locked - holding" + (held == "" ? " (no held request - locking)" : ""));
                     return held == "" ? 2 : Hold(key, held);
                 }
                 if (rc != 200) { Log("approval request failed: " + rc + " " + body); return 4; }
 
-                string id = J(body, "approval_id");
+                string id = JsonField(body, "approval_id");
                 // The local deadline gets one minute more than the expiry sent to the service, so
                 // its "expired" reply normally arrives before this loop gives up.
                 DateTime deadline = DateTime.UtcNow.AddMinutes(minutes + 1);
@@ -298,9 +298,9 @@ namespace LoginAlertX
                 {
                     // Each status call is a long poll of up to 50 s, inside the 75 s request
                     // timeout. A non-200 reply waits 5 s and retries until the deadline.
-                    rc = Post("itapproval.cgi", F("action", "status", "approval_id", id, "wait", "50"), key, out body);
+                    rc = Post("itapproval.cgi", Fields("action", "status", "approval_id", id, "wait", "50"), key, out body);
                     if (rc != 200) { Thread.Sleep(5000); continue; }
-                    string status = J(body, "status");
+                    string status = JsonField(body, "status");
                     if (status == "approved") return 0;
                     if (status == "denied") return 1;
                     if (status == "locked") { Log("LOCK reply - holding until Y or N"); return Hold(key, id); }
@@ -325,12 +325,12 @@ namespace LoginAlertX
             for (;;)
             {
                 string body;
-                int rc = Post("itapproval.cgi", F("action", "status", "approval_id", id, "wait", "50", "hold", "1"), key, out body);
+                int rc = Post("itapproval.cgi", Fields("action", "status", "approval_id", id, "wait", "50", "hold", "1"), key, out body);
                 if (rc == 401 || rc == 404) return 3;
                 // A network failure (0) backs off 15 s and any other HTTP error 5 s, so an outage
                 // does not hammer the service.
                 if (rc != 200) { Thread.Sleep(rc == 0 ? 15000 : 5000); continue; }
-                string status = J(body, "status");
+                string status = JsonField(body, "status");
                 if (status == "approved") return 0;
                 if (status == "denied") return 1;
                 if (status == "expired" || status == "failed") return 3;
@@ -551,30 +551,30 @@ namespace LoginAlertX
         static int PairStart(string email, string resultFile)
         {
             string body;
-            int rc = Post("itpair.cgi", F("action", "start", "email", email, "device", Environment.MachineName, "app", "LoginAlertX"), null, out body);
-            Result(resultFile, rc == 200 ? J(body, "detail") : (J(body, "error") != "" ? J(body, "error") : "Couldn't reach BrabeRix (" + rc + ")."));
+            int rc = Post("itpair.cgi", Fields("action", "start", "email", email, "device", Environment.MachineName, "app", "LoginAlertX"), null, out body);
+            Result(resultFile, rc == 200 ? JsonField(body, "detail") : (JsonField(body, "error") != "" ? JsonField(body, "error") : "Couldn't reach BrabeRix (" + rc + ")."));
             return rc == 200 ? 0 : 1;
         }
 
         static int PairConfirm(string email, string code, string resultFile)
         {
             string body;
-            int rc = Post("itpair.cgi", F("action", "confirm", "email", email, "code", code, "device", Environment.MachineName, "app", "LoginAlertX"), null, out body);
+            int rc = Post("itpair.cgi", Fields("action", "confirm", "email", email, "code", code, "device", Environment.MachineName, "app", "LoginAlertX"), null, out body);
             if (rc != 200)
             {
-                Result(resultFile, J(body, "error") != "" ? J(body, "error") : "Couldn't reach BrabeRix (" + rc + ").");
+                Result(resultFile, JsonField(body, "error") != "" ? JsonField(body, "error") : "Couldn't reach BrabeRix (" + rc + ").");
                 return 1;
             }
             PrepareDataDir();
             string old = ReadKey();
             // The old key is revoked only after the new pairing succeeded, so a failed confirm
             // leaves the current pairing in place.
-            if (old != "") { string b; Post("itpair.cgi", F("action", "revoke"), old, out b); }
-            File.WriteAllText(KeyFile, J(body, "device_key"));
-            bool hasPhone = J(body, "has_phone") == "true";
-            Result(resultFile, "Connected to the BrabeRix account " + J(body, "email") + "." +
+            if (old != "") { string b; Post("itpair.cgi", Fields("action", "revoke"), old, out b); }
+            File.WriteAllText(KeyFile, JsonField(body, "device_key"));
+            bool hasPhone = JsonField(body, "has_phone") == "true";
+            Result(resultFile, "Connected to the BrabeRix account " + JsonField(body, "email") + "." +
                 (hasPhone ? "" : "\n\nNote: this account has no phone yet - add one on your braberix.example account page, or approvals can't be texted."));
-            Log("connected to BrabeRix account " + J(body, "email"));
+            Log("connected to BrabeRix account " + JsonField(body, "email"));
             return 0;
         }
 
@@ -665,7 +665,7 @@ namespace LoginAlertX
         static int Uninstall()
         {
             string key = ReadKey();
-            if (key != "") { string b; Post("itpair.cgi", F("action", "revoke"), key, out b); }
+            if (key != "") { string b; Post("itpair.cgi", Fields("action", "revoke"), key, out b); }
             foreach (string t in new[] { TaskCheck, TaskLock, TaskWait }) RunQuiet("schtasks.exe", "/Delete /F /TN \"" + t + "\"");
             try { Directory.Delete(StatusDir, true); } catch { }
             try { Directory.Delete(DataDir, true); } catch { }
@@ -701,7 +701,7 @@ namespace LoginAlertX
                 string body;
                 // A made-up approval id: 404 shows the key was accepted and the id unknown, while
                 // 401 shows the key was rejected.
-                int rc = Post("itapproval.cgi", F("action", "status", "approval_id", "apr_selftest"), key, out body);
+                int rc = Post("itapproval.cgi", Fields("action", "status", "approval_id", "apr_selftest"), key, out body);
                 Say("BrabeRix: " + (rc == 404 ? "reachable, key accepted" : rc == 401 ? "key REJECTED (removed on the account page?)" : "HTTP " + rc + " " + body));
             }
             foreach (string t in new[] { TaskCheck, TaskLock, TaskWait })

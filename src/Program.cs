@@ -470,10 +470,10 @@ namespace LoginAlertX
         /// </summary>
         static bool CheckAlive()
         {
-            bool shown = false;
+            bool running = false;
             foreach (Process p in Process.GetProcessesByName("LoginAlertX"))
-                using (p) { if (p.SessionId == 0) shown = true; }
-            checkGone = shown ? 0 : checkGone + 1;
+                using (p) { if (p.SessionId == 0) running = true; }
+            checkGone = running ? 0 : checkGone + 1;
             if (checkGone == 10) WaitLog("no check is running - nothing to wait for");
             return checkGone < 10;
         }
@@ -651,7 +651,7 @@ namespace LoginAlertX
                 triggers + "<Principals>" + principal + "</Principals>" +
                 "<Settings><MultipleInstancesPolicy>" + multi + "</MultipleInstancesPolicy><DisallowStartIfOnBatteries>false</DisallowStartIfOnBatteries>" +
                 "<StopIfGoingOnBatteries>false</StopIfGoingOnBatteries><ExecutionTimeLimit>" + limit + "</ExecutionTimeLimit><Enabled>true</Enabled></Settings>" +
-                "<Actions Context=\"Author\"><Exec><Command>" + SecurityElement(exe) + "</Command><Arguments>" + arg + "</Arguments></Exec></Actions></Task>";
+                "<Actions Context=\"Author\"><Exec><Command>" + XmlEscape(exe) + "</Command><Arguments>" + arg + "</Arguments></Exec></Actions></Task>";
             var path = Path.Combine(Path.GetTempPath(), "loginalertx-task.xml");
             // Written as UTF-16 to match the encoding named in the XML header.
             File.WriteAllText(path, xml, Encoding.Unicode);
@@ -660,7 +660,7 @@ namespace LoginAlertX
             if (rc != 0) throw new Exception("couldn't create the task \"" + name + "\" (schtasks exit " + rc + ")");
         }
 
-        static string SecurityElement(string s) { return System.Security.SecurityElement.Escape(s); }
+        static string XmlEscape(string s) { return System.Security.SecurityElement.Escape(s); }
 
         static int Uninstall()
         {

@@ -6,8 +6,6 @@ using System.Drawing;
 using System.IO;
 using System.Net;
 using System.Runtime.InteropServices;
-using System.Security.AccessControl;
-using System.Security.Principal;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -257,8 +255,7 @@ namespace LoginAlertX
             // sign-in and whether the PC was locked.
             if (outcome == 4)
             {
-                string ignore;
-                Post("itmessages.cgi", Fields("body", msg + " - approval could not be asked, PC " + (shouldLock ? "locked" : "left open")), key, out ignore);
+                Post("itmessages.cgi", Fields("body", msg + " - approval could not be asked, PC " + (shouldLock ? "locked" : "left open")), key, out _);
             }
             return 0;
         }
@@ -448,7 +445,7 @@ namespace LoginAlertX
         {
             episode = true; seen = false; checkGone = 0; episodeStart = DateTime.Now;
             // A placeholder countdown until Tick reads the real deadline from the waiting file.
-            deadline = DateTime.UtcNow.AddMinutes(5); // until the real deadline arrives
+            deadline = DateTime.UtcNow.AddMinutes(5);
             waitLabel.Text = "Checking this sign-in...\n\nBrabeRix is about to text your phone.\nReply  Y  to keep using this PC.";
             waitForm.Bounds = Screen.PrimaryScreen.Bounds;
             if (!waitForm.Visible) waitForm.Show();
@@ -569,7 +566,7 @@ namespace LoginAlertX
             string old = ReadKey();
             // The old key is revoked only after the new pairing succeeded, so a failed confirm
             // leaves the current pairing in place.
-            if (old != "") { string b; Post("itpair.cgi", Fields("action", "revoke"), old, out b); }
+            if (old != "") Post("itpair.cgi", Fields("action", "revoke"), old, out _);
             File.WriteAllText(KeyFile, JsonField(body, "device_key"));
             bool hasPhone = JsonField(body, "has_phone") == "true";
             Result(resultFile, "Connected to the BrabeRix account " + JsonField(body, "email") + "." +
@@ -665,7 +662,7 @@ namespace LoginAlertX
         static int Uninstall()
         {
             string key = ReadKey();
-            if (key != "") { string b; Post("itpair.cgi", Fields("action", "revoke"), key, out b); }
+            if (key != "") Post("itpair.cgi", Fields("action", "revoke"), key, out _);
             foreach (string t in new[] { TaskCheck, TaskLock, TaskWait }) RunQuiet("schtasks.exe", "/Delete /F /TN \"" + t + "\"");
             try { Directory.Delete(StatusDir, true); } catch { }
             try { Directory.Delete(DataDir, true); } catch { }

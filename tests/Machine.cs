@@ -24,7 +24,7 @@ namespace LoginAlertX.Tests
         protected Machine()
         {
             foreach (string d in new[] { DataDir, StatusDir }) if (Directory.Exists(d)) Directory.Delete(d, true);
-            File.Delete(WaitLog);
+            if (File.Exists(WaitLog)) File.Delete(WaitLog);
         }
 
         static string FindRoot(string dir)
